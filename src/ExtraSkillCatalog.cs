@@ -321,7 +321,7 @@ namespace SubSkillsDisplay
                     foreach (var (skillSlot, skillDef) in present) {
                         // The replaced skill is recorded only when the override's slot kind
                         // matches the parent's slot kind. None never matches.
-                        found.Add(new ExtraSkill(skillDef, skillSlot, sourceToken ?? variant.skillDef.skillNameToken, inLoadout, unlocked, null, null, skillSlot != FSkillSlot.None && skillSlot == body.KindOf(slot) ? variant.skillDef : null));
+                        found.Add(new ExtraSkill(skillDef, skillSlot, sourceToken ?? variant.skillNameToken, inLoadout, unlocked, null, null, skillSlot != FSkillSlot.None && skillSlot == body.KindOf(slot) ? variant : null));
                     }
                 }
             }

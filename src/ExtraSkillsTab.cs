@@ -107,7 +107,7 @@ namespace SubSkillsDisplay
                         localUser.userProfile.CopyLoadout(unloggedLoadout);
 
                         SurvivorLoadout loadout = SurvivorLoadout.FromLoadout(bodyIndex, unloggedLoadout, localUser.userProfile);
-                        lines = SkillLine.FromExtras(loadout, ExtraSkillCatalog.For(loadout, requireUnlocked: true));
+                        lines = SkillLine.FromExtras(loadout, ExtraSkillCatalog.For(loadout, includeOtherLoadouts: true));
                     }
                     finally
                     {

@@ -104,7 +104,7 @@ namespace SubSkillsDisplay
 
         // A slot's variants: the skill, whether the loadout selects it and whether the profile
         // has the skill's unlockable.
-        internal IEnumerable<(SkillDef skill, bool selected, bool unlocked)> Variants(GenericSkill slot)
+        internal IEnumerable<(SkillDef skillDef, bool inLoadout, bool unlocked)> Variants(GenericSkill slot)
         {
             if (!slot || !slot.skillFamily)
             {
