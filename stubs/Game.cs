@@ -259,8 +259,6 @@ namespace RoR2
                 headerButton = loadoutButton, headerName = "Loadout", headerRoot = loadoutPanel,
                 tmpHeaderText = loadoutButton.GetComponent<HGTextMeshProUGUI>(),
             });
-            skillsButton.onClick.AddListener(() => navigation.ChooseHeaderByButton(skillsButton));
-            loadoutButton.onClick.AddListener(() => navigation.ChooseHeaderByButton(loadoutButton));
 
             controller.primaryColorImages = new[] { skillsButton.GetComponent<Image>(), loadoutButton.GetComponent<Image>() };
             controller.primaryColorTexts = new TextMeshProUGUI[] { controller.survivorName };

@@ -125,6 +125,16 @@ namespace RoR2.UI
         public List<Header> headers = new List<Header>();
         public int currentHeaderIndex;
 
+        // A click on a header's button chooses that header.
+        private void Awake()
+        {
+            foreach (Header header in headers)
+            {
+                MPButton button = header.headerButton;
+                button.onClick.AddListener(() => ChooseHeaderByButton(button));
+            }
+        }
+
         // Shows the chosen header's root and hides the others.
         public void ChooseHeaderByButton(MPButton mpButton)
         {
