@@ -39,9 +39,11 @@ namespace Host
 
             if (extraPanel)
             {
+                user.currentNetworkUser.SetSurvivorPreferenceClient(ExampleContent.marksman);
+                select.RebuildLocal(false);
                 ((RectTransform)extraPanel).sizeDelta = new Vector2(300f, 360f);
                 Frame.Run(2);
-                Console.WriteLine($"Resized the Extra Skills panel to 300x360: tiles of {Screens.Tile(extraPanel)}");
+                Console.WriteLine($"Resized the Marksman's Extra Skills panel to 300x360: tiles of {Screens.Tile(extraPanel)}");
             }
 
             // The debug logs wait two real seconds after character select opens.

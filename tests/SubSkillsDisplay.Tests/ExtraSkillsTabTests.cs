@@ -34,6 +34,10 @@ namespace SubSkillsDisplay.Tests
             Frame.Run(2);
             Assert.InRange(Screens.Tile(panel), 32f, 40f);
 
+            // Every unlocked choice counts, the supply drop not chosen too.
+            play.Pick(select, ExampleContent.commander);
+            Assert.Equal(new[] { "Primary: texShotgun -> texHealingBeacon texShockingBeacon", "Secondary: texTaser -> texResupplyBeacon" }, Play.Lines(panel));
+
             play.Pick(select, ExampleContent.brawler);
             var group = tab.GetComponent<CanvasGroup>();
             Assert.False(group.interactable);
