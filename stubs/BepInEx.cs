@@ -111,8 +111,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T>
     {
         public T Value { get; internal set; }
-        internal T defaultValue;
-        internal string description;
     }
 
     // The loader's .cfg file: [Section] headers, "## description" lines and "Key = value" settings. Read when
@@ -151,7 +149,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T> { Value = defaultValue, defaultValue = defaultValue, description = description };
+            var entry = new ConfigEntry<T> { Value = defaultValue };
             if (read.TryGetValue((section, key), out string text))
             {
                 try
@@ -164,7 +162,7 @@ namespace BepInEx.Configuration
                 }
             }
 
-            bound.Add((section, key, () => Write(entry.Value), () => Write(entry.defaultValue), description, typeof(T)));
+            bound.Add((section, key, () => Write(entry.Value), () => Write(defaultValue), description, typeof(T)));
             Save();
             return entry;
         }

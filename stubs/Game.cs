@@ -23,7 +23,7 @@ namespace RoR2
         private static GameObject pauseScreenPrefab;
 
         // Where open screens go.
-        public static Transform canvas { get; private set; }
+        private static Transform canvas;
 
         // A fresh start in the given game folder: no hooks, content, users or objects from before.
         public static void Boot(string gameFolder)
