@@ -8,7 +8,6 @@ using RoR2;
 using RoR2.UI;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Host
 {
@@ -70,7 +69,7 @@ namespace Host
                 PrintAbilities(pause);
                 if (survivor == ExampleContent.marksman)
                 {
-                    pause.submenuObject.GetComponentsInChildren<MPButton>(true).Single(button => button.name == "GenericMenuButton (Back)").onClick.Invoke();
+                    Screens.Button(pause.submenuObject.transform, "Back").onClick.Invoke();
                     Frame.Run();
                     Console.WriteLine($"Clicked Back: panel open {(bool)pause.submenuObject}, pause panel shown {pause.pausePanel.activeSelf}");
                     AbilitiesButton(pause).onClick.Invoke();
@@ -89,12 +88,12 @@ namespace Host
         }
 
         private static MPButton AbilitiesButton(PauseScreenController pause) =>
-            pause.GetComponentsInChildren<MPButton>(true).FirstOrDefault(button => button.name == "GenericMenuButton (Abilities)");
+            Screens.Button(pause, "Abilities");
 
         private static void PrintTab(CharacterSelectController select, Transform extraPanel)
         {
             Console.WriteLine($"-- {select.survivorName.text}");
-            MPButton tab = select.GetComponentsInChildren<MPButton>(true).FirstOrDefault(button => button.name == "GenericMenuButton (Extra Skills)");
+            MPButton tab = Screens.Button(select, "Extra Skills");
             if (!tab)
             {
                 Console.WriteLine("No Extra Skills tab.");
@@ -111,7 +110,7 @@ namespace Host
 
             tab.onClick.Invoke();
             Console.WriteLine($"Clicked it: panel shown {extraPanel.gameObject.activeSelf}; {Screens.Label(extraPanel.Find("Intro"))}");
-            Screens.Print(Screens.Lines(extraPanel, extraPanel.Find("HoverTextBox/HoverText").GetComponent<TMP_Text>()));
+            Screens.Print(Screens.Lines(extraPanel));
             navigation.headers[0].headerButton.onClick.Invoke();
         }
 
@@ -128,7 +127,7 @@ namespace Host
             TMP_Text name = panel.GetChild(0).GetComponentInChildren<TMP_Text>();
             Console.WriteLine($"Abilities panel: {name.text} (#{ColorUtility.ToHtmlStringRGBA(name.color)}); {Screens.Label(panel.Find("Intro"))}");
             Transform lines = panel.Find("SkillLines");
-            Screens.Print(Screens.Lines(lines, lines.Find("HoverTextBox/HoverText").GetComponent<TMP_Text>()));
+            Screens.Print(Screens.Lines(lines));
             Console.WriteLine($"Tiles of {Screens.Tile(lines)}");
         }
     }

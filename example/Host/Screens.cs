@@ -14,6 +14,10 @@ namespace Host
 
         public sealed record Line(string title, List<List<Entry>> rows);
 
+        // A menu button by what it is named for: "GenericMenuButton (Back)" is Button(screen, "Back").
+        public static MPButton Button(Component screen, string name) =>
+            screen.GetComponentsInChildren<MPButton>(true).FirstOrDefault(button => button.name == $"GenericMenuButton ({name})");
+
         public static string Label(Transform transform) => transform.GetComponentInChildren<TMP_Text>()?.text ?? "";
 
         public static List<string> HeaderButtons(CharacterSelectController controller) =>
@@ -21,9 +25,11 @@ namespace Host
                 .Select(button => $"{button.name} \"{Label(button)}\"").ToList();
 
         // Each skill line under the panel: its title, and each row's buttons (icon and hover text, which
-        // hovering the button puts into the hover box) and arrows (shown as "->").
-        public static List<Line> Lines(Transform panel, TMP_Text hoverBox) =>
-            panel.Cast<Transform>().Where(row => row.name == "SkillLine").Select(line => new Line(
+        // hovering the button puts into the panel's hover box) and arrows (shown as "->").
+        public static List<Line> Lines(Transform panel)
+        {
+            TMP_Text hoverBox = panel.Find("HoverTextBox/HoverText").GetComponent<TMP_Text>();
+            return panel.Cast<Transform>().Where(row => row.name == "SkillLine").Select(line => new Line(
                 Label(line.Find("SlotLabel")),
                 line.Find("ButtonContainer/Rows").Cast<Transform>().Select(row => row.Cast<Transform>().Select(entry =>
                 {
@@ -36,6 +42,7 @@ namespace Host
                     button.OnPointerEnter();
                     return new Entry(button.GetComponent<Image>().sprite?.name, hoverBox.text);
                 }).ToList()).ToList())).ToList();
+        }
 
         public static float Tile(Transform panel) =>
             panel.GetComponentsInChildren<HGButton>(true).First(button => button.name == "LoadoutButton(Clone)").GetComponent<LayoutElement>().preferredWidth;

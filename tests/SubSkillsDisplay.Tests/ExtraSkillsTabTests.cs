@@ -17,7 +17,7 @@ namespace SubSkillsDisplay.Tests
             Assert.Equal(new[] { "GenericMenuButton (Skills) \"Skills\"", "GenericMenuButton (Loadout) \"Loadout\"", "GenericMenuButton (Extra Skills) \"Extra Skills\"" },
                 Screens.HeaderButtons(select));
 
-            MPButton tab = Play.Button(select, "Extra Skills");
+            MPButton tab = Screens.Button(select, "Extra Skills");
             var navigation = select.GetComponentInChildren<HGHeaderNavigationController>();
             tab.onClick.Invoke();
             Transform panel = Play.ExtraPanel(select);

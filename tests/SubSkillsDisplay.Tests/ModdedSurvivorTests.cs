@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx.Logging;
 using EntityStates;
+using Host;
 using Mono.Cecil;
 using RoR2;
 using RoR2.Skills;
@@ -63,7 +64,7 @@ namespace SubSkillsDisplay.Tests
         private static List<string> Tab(Play play, CharacterSelectController select, string token)
         {
             play.Pick(select, Survivor(token));
-            Play.Button(select, "Extra Skills").onClick.Invoke();
+            Screens.Button(select, "Extra Skills").onClick.Invoke();
             return Play.Lines(Play.ExtraPanel(select));
         }
 
@@ -94,13 +95,13 @@ namespace SubSkillsDisplay.Tests
                     "Special: texToolbox -> texRivetTurret",
                 }, Tab(play, select, "TINKER"));
                 play.Pick(select, Survivor("COPYCAT"));
-                Assert.False(Play.Button(select, "Extra Skills").GetComponent<CanvasGroup>().interactable);
+                Assert.False(Screens.Button(select, "Extra Skills").GetComponent<CanvasGroup>().interactable);
             }
 
             using (var play = new Play("[General]\nModdedSurvivors = false\n", withMod: true))
             {
                 CharacterSelectController select = play.Pick(Game.OpenCharacterSelect(), Survivor("TINKER"));
-                Assert.False(Play.Button(select, "Extra Skills").GetComponent<CanvasGroup>().interactable);
+                Assert.False(Screens.Button(select, "Extra Skills").GetComponent<CanvasGroup>().interactable);
             }
         }
 
@@ -122,7 +123,7 @@ namespace SubSkillsDisplay.Tests
             CharacterSelectController select = Game.OpenCharacterSelect();
             Assert.Equal(tinkerGetsIt, Tab(play, select, "TINKER").Contains("Primary: texRivetGun -> texOverdrive"));
             play.Pick(select, Survivor("ROBOT"));
-            Assert.False(Play.Button(select, "Extra Skills").GetComponent<CanvasGroup>().interactable);
+            Assert.False(Screens.Button(select, "Extra Skills").GetComponent<CanvasGroup>().interactable);
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace SubSkillsDisplay.Tests
     {
         private static Transform Open(PauseScreenController pause)
         {
-            Play.Button(pause, "Abilities").onClick.Invoke();
+            Screens.Button(pause, "Abilities").onClick.Invoke();
             return pause.submenuObject ? pause.submenuObject.transform : null;
         }
 
@@ -23,12 +23,12 @@ namespace SubSkillsDisplay.Tests
         {
             using var play = new Play();
             PauseScreenController pause = Game.OpenPauseScreen();
-            Assert.False(Play.Button(pause, "Abilities").gameObject.activeSelf);
+            Assert.False(Screens.Button(pause, "Abilities").gameObject.activeSelf);
             Object.Destroy(pause.gameObject);
 
             Game.StartRun(play.user, ExampleContent.marksman, spawnBody: true);
             pause = Game.OpenPauseScreen();
-            Assert.True(Play.Button(pause, "Abilities").gameObject.activeSelf);
+            Assert.True(Screens.Button(pause, "Abilities").gameObject.activeSelf);
             Transform panel = Open(pause);
             Assert.Equal(pause.rootPanel, panel.parent);
             Assert.False(pause.pausePanel.activeSelf);
@@ -42,7 +42,7 @@ namespace SubSkillsDisplay.Tests
                 "Special: texMine",
             }, Lines(panel));
 
-            panel.GetComponentsInChildren<MPButton>(true).Single(button => button.name == "GenericMenuButton (Back)").onClick.Invoke();
+            Screens.Button(panel, "Back").onClick.Invoke();
             Frame.Run();
             Assert.False(pause.submenuObject);
             Assert.True(pause.pausePanel.activeSelf);

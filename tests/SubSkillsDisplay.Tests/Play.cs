@@ -8,7 +8,6 @@ using BepInEx.Bootstrap;
 using Host;
 using RoR2;
 using RoR2.UI;
-using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -59,18 +58,15 @@ namespace SubSkillsDisplay.Tests
             return select;
         }
 
-        internal static MPButton Button(Component screen, string name) =>
-            screen.GetComponentsInChildren<MPButton>(true).FirstOrDefault(button => button.name == $"GenericMenuButton ({name})");
-
         internal static Transform ExtraPanel(CharacterSelectController select) => select.skillStripContainer.parent.Find("ExtraSkillPanel");
 
         // The tab's lines as "title: icon icon | icon" with each row's icons, arrows as "->".
         internal static List<string> Lines(Transform panel) =>
-            Screens.Lines(panel, panel.Find("HoverTextBox/HoverText").GetComponent<TMP_Text>())
+            Screens.Lines(panel)
                 .Select(line => line.title + ": " + string.Join(" | ", line.rows.Select(row => string.Join(" ", row.Select(entry => entry.icon))))).ToList();
 
         internal static List<string> Hovers(Transform panel) =>
-            Screens.Lines(panel, panel.Find("HoverTextBox/HoverText").GetComponent<TMP_Text>())
+            Screens.Lines(panel)
                 .SelectMany(line => line.rows.SelectMany(row => row.Select(entry => entry.hover))).Where(hover => hover != null).ToList();
 
         // Runs frames for that much real time.
