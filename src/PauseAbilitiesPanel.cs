@@ -475,7 +475,7 @@ readonly struct SkillEntry {
     static readonly System.Text.RegularExpressions.Regex keywordTitle =
         new(@"<style=cKeywordName>.*?</style>", System.Text.RegularExpressions.RegexOptions.Singleline);
     static readonly System.Text.RegularExpressions.Regex subduedBody =
-        new(@"^<style=cSub>(.*)</style>$", System.Text.RegularExpressions.RegexOptions.Singleline);
+        new(@"^<style=cSub>((?:(?!</style>).)*)</style>$", System.Text.RegularExpressions.RegexOptions.Singleline);
 
     internal string Title {
         get {

@@ -16,10 +16,10 @@ internal readonly struct SkillStrip {
     // Stripped from a description, along with the surrounding subdued block, to leave the plain body text.
     private static readonly Regex keywordTitle = new("<style=cKeywordName>.*?</style>", RegexOptions.Singleline);
     /// <summary>
-    /// Anchored at both ends and greedy, so it unwraps a body only when one cSub block spans all of
-    /// it; a body with plain text outside the block is left as is.
+    /// Anchored at both ends, with no closing tag inside, so it unwraps a body only when one cSub
+    /// block spans all of it; a body with plain text outside the block is left as is.
     /// </summary>
-    private static readonly Regex subduedBody = new("^<style=cSub>(.*)</style>$", RegexOptions.Singleline);
+    private static readonly Regex subduedBody = new("^<style=cSub>((?:(?!</style>).)*)</style>$", RegexOptions.Singleline);
 
     private readonly Sprite icon;
     private readonly string nameToken;
