@@ -42,7 +42,7 @@ namespace SubSkillsDisplay
             {
                 orig(self, deselectButtons);
                 var view = self.GetComponent<ExtraSkillsView>();
-                if ((bool)view) view.Rebuild(self);
+                if (view) view.Rebuild(self);
             };
         }
 

@@ -1,7 +1,6 @@
 using RoR2;
 using RoR2.UI;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -66,7 +65,7 @@ namespace SubSkillsDisplay
             // For "Costs X% Health" (X at 6) this matches "Costs 25% Health" or "Costs 12.5%
             // Health".
             Regex cost = new(Regex.Escape(name.Substring(0, slot.Index)) + @"\d+(\.\d+)?" + Regex.Escape(name.Substring(slot.Index + 1)));
-            return !((IEnumerable)highlighted.Matches(English(descriptionToken))).Cast<Match>().Any(span => cost.IsMatch(tags.Replace(span.Groups[1].Value, string.Empty)));
+            return !highlighted.Matches(English(descriptionToken)).Any(span => cost.IsMatch(tags.Replace(span.Groups[1].Value, string.Empty)));
         }
 
         // Resolves a token in English, falling back to the current language.

@@ -40,7 +40,6 @@ internal static class PauseAbilitiesPanel {
     static UILayer? layer;
 
     internal static void Init() {
-        //{ RoR2.UI.PauseScreenController | void Awake( ) | orig }
         On.RoR2.UI.PauseScreenController.Awake += (orig, self) => {
             // The original Awake runs first so that the Inventory button this copies already
             // exists.
@@ -50,7 +49,6 @@ internal static class PauseAbilitiesPanel {
 
         // The button's visibility is settled each time the menu is shown: only while a run is going and the local player
         // has a master.
-        //{ RoR2.UI.PauseScreenController | void OnEnable( ) | orig }
         On.RoR2.UI.PauseScreenController.OnEnable += (orig, self) => {
             orig(self);
             // The component is only there when AddButton found an Inventory button to copy.
@@ -311,10 +309,10 @@ internal static class PauseAbilitiesPanel {
 
         // The tiles are sized to fit the lines within the column's width and the maximum height, and the strips are at
         // least a fixed minimum height.
-        float spacing = (bool)stripLayout ? stripLayout.spacing : 0f;
+        float spacing = stripLayout ? stripLayout.spacing : 0f;
         // Tiles get the column width less the strips' horizontal padding. For example, 640 with 10
         // on each side leaves 620.
-        float tileHeight = SkillLines.FitTile(lines, ColumnWidth - ((bool)stripLayout ? stripLayout.padding.horizontal : 0f),
+        float tileHeight = SkillLines.FitTile(lines, ColumnWidth - (stripLayout ? stripLayout.padding.horizontal : 0f),
             MaxLinesHeight, spacing);
 
         // Instantiate points references inside the copied hierarchy at their copies, so this hover
@@ -322,7 +320,7 @@ internal static class PauseAbilitiesPanel {
         LanguageTextMeshController? hoverText = skillButton ? skillButton.hoverLanguageTextMeshController : null;
         SkillLines.Build((RectTransform)strip.transform, lines, color, hoverText, key, tileHeight);
 
-        float padding = (bool)stripLayout ? stripLayout.padding.vertical : 0f;
+        float padding = stripLayout ? stripLayout.padding.vertical : 0f;
         LayoutElement ruler = LayoutElementOf(strip);
         ruler.minWidth = ruler.preferredWidth = ColumnWidth;
         ruler.minHeight = ruler.preferredHeight = padding + Mathf.Max(76f, SkillLines.Height(lines, tileHeight, spacing));
