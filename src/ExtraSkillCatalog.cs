@@ -5,8 +5,6 @@ using System.Text;
 using RoR2;
 using RoR2.Skills;
 
-using FSkillSlot = global::RoR2.SkillSlot;
-
 namespace SubSkillsDisplay
 {
     /// <summary>
@@ -30,10 +28,10 @@ namespace SubSkillsDisplay
         private sealed class StateRule
         {
             internal readonly Type parentState;
-            private readonly Func<IEnumerable<(FSkillSlot slot, RoR2.Skills.SkillDef skillDef)>> resolve;
-            private (FSkillSlot slot, RoR2.Skills.SkillDef skillDef)[] extras;
+            private readonly Func<IEnumerable<(SkillSlot slot, SkillDef skillDef)>> resolve;
+            private (SkillSlot slot, SkillDef skillDef)[] extras;
 
-            internal StateRule(Type parentState, Func<IEnumerable<(FSkillSlot slot, RoR2.Skills.SkillDef skillDef)>> resolve) {
+            internal StateRule(Type parentState, Func<IEnumerable<(SkillSlot slot, SkillDef skillDef)>> resolve) {
                 this.parentState = parentState;
                 this.resolve = resolve;
             }
@@ -42,7 +40,7 @@ namespace SubSkillsDisplay
             /// The result is cached only after resolve returns, so a resolver that throws is tried
             /// again on the next call. The Unity truth test drops null or destroyed skill defs.
             /// </summary>
-            internal (FSkillSlot slot, RoR2.Skills.SkillDef skillDef)[] Extras =>
+            internal (SkillSlot slot, SkillDef skillDef)[] Extras =>
                 extras ?? (extras = resolve().Where(extra => extra.skillDef).ToArray());
         }
 
@@ -51,33 +49,33 @@ namespace SubSkillsDisplay
             new StateRule(typeof(EntityStates.Railgunner.Scope.WindUpScopeLight), () => ScopeShots<EntityStates.Railgunner.Scope.ActiveScopeLight>()),
 
             new StateRule(typeof(EntityStates.Railgunner.Weapon.ChargeSnipeSuper), () => new[] {
-                (RoR2.SkillSlot.Primary, Configured<EntityStates.Railgunner.Backpack.ChargedSuper>().primaryOverride),
+                (SkillSlot.Primary, Configured<EntityStates.Railgunner.Backpack.ChargedSuper>().primaryOverride),
             }),
             new StateRule(typeof(EntityStates.Railgunner.Weapon.ChargeSnipeCryo), () => new[] {
-                (RoR2.SkillSlot.Primary, Configured<EntityStates.Railgunner.Backpack.ChargedCryo>().primaryOverride),
+                (SkillSlot.Primary, Configured<EntityStates.Railgunner.Backpack.ChargedCryo>().primaryOverride),
             }),
 
             new StateRule(typeof(EntityStates.Drifter.AimRepossess), () => {
                 var state = Configured<EntityStates.Drifter.Bag.BaggedObject>();
                 return new[] {
-                    (RoR2.SkillSlot.Primary, state.primaryOverride),
-                    (RoR2.SkillSlot.Utility, state.utilityOverride),
+                    (SkillSlot.Primary, state.primaryOverride),
+                    (SkillSlot.Utility, state.utilityOverride),
                 };
             }),
             new StateRule(typeof(EntityStates.Drifter.ChargeTornadoSlam), () => new[] {
-                (RoR2.SkillSlot.Primary, Configured<EntityStates.Drifter.TornadoSlam>().primaryOverride),
+                (SkillSlot.Primary, Configured<EntityStates.Drifter.TornadoSlam>().primaryOverride),
             }),
 
             new StateRule(typeof(EntityStates.Huntress.BeginArrowSnipe), () => new[] {
-                (RoR2.SkillSlot.Primary, EntityStates.Huntress.AimArrowSnipe.primarySkillDef),
+                (SkillSlot.Primary, EntityStates.Huntress.AimArrowSnipe.primarySkillDef),
             }),
 
             new StateRule(typeof(EntityStates.Captain.Weapon.SetupAirstrike), () => new[] {
-                (RoR2.SkillSlot.Primary, EntityStates.Captain.Weapon.SetupAirstrike.primarySkillDef),
+                (SkillSlot.Primary, EntityStates.Captain.Weapon.SetupAirstrike.primarySkillDef),
             }),
 
             new StateRule(typeof(EntityStates.DroneTech.DroneLeap), () => new[] {
-                (RoR2.SkillSlot.Utility, EntityStates.DroneTech.ParkourState.overrideSkill),
+                (SkillSlot.Utility, EntityStates.DroneTech.ParkourState.overrideSkill),
             }),
         };
 
@@ -168,13 +166,13 @@ namespace SubSkillsDisplay
                 if (form && slot == form.transformSkillSlot) {
                     continue;
                 }
-                var supply = FSkillSlot.None;
+                var supply = SkillSlot.None;
                 string prepSkill = null;
                 if (supplies) {
                     if (slot == supplies.supplyDrop1Skill || slot == supplies.supplyDrop2Skill) {
                         // The first supply drop replaces the primary and the second replaces the
                         // secondary. The source is the prep skill currently selected.
-                        supply = slot == supplies.supplyDrop1Skill ? RoR2.SkillSlot.Primary : RoR2.SkillSlot.Secondary;
+                        supply = slot == supplies.supplyDrop1Skill ? SkillSlot.Primary : SkillSlot.Secondary;
                         prepSkill = body.Selected(supplies.prepSupplyDropSkill)?.skillNameToken;
                     }
                 }
@@ -195,18 +193,18 @@ namespace SubSkillsDisplay
             var form = body.GetComponent<AcolyteFormController>();
             var human = form ? form.transformSkillSlot : null;
             foreach (var (variant, inLoadout, unlocked) in body.Variants(human)) {
-                found.Add(new ExtraSkill(variant, FSkillSlot.Special, human.loadoutTitleToken, inLoadout, unlocked, null, null, null));
+                found.Add(new ExtraSkill(variant, SkillSlot.Special, human.loadoutTitleToken, inLoadout, unlocked, null, null, null));
             }
 
             var base_ = (primary: swap.primarySkillOverride, secondary: swap.secondarySkillOverride, utility: swap.utilitySkillOverride, special: swap.specialSkillOverride);
             var projectile = swap.reaperProjectileSkillOverrides
                 .Select(projectileOverride => (slot: body.KindOf(projectileOverride.skill), skillOverrideDef: projectileOverride.skillOverride));
 
-            var extras = new List<(FSkillSlot slot, RoR2.Skills.SkillDef skillDef)> {
-                (FSkillSlot.Primary, base_.primary),
-                (FSkillSlot.Secondary, base_.secondary),
-                (FSkillSlot.Utility, base_.utility),
-                (FSkillSlot.Special, base_.special),
+            var extras = new List<(SkillSlot slot, SkillDef skillDef)> {
+                (SkillSlot.Primary, base_.primary),
+                (SkillSlot.Secondary, base_.secondary),
+                (SkillSlot.Utility, base_.utility),
+                (SkillSlot.Special, base_.special),
             };
             // Each projectile override takes the slot kind of the skill it replaces.
             extras.AddRange(projectile.Select(extra => (extra.slot, extra.skillOverrideDef)));
@@ -228,12 +226,12 @@ namespace SubSkillsDisplay
             if (!chef) {
                 return;
             }
-            var boosts = new (FSkillSlot slot, RoR2.Skills.SkillDef skill)[] {
-                (RoR2.SkillSlot.Primary, chef.primarySkillOverrideDef),
-                (RoR2.SkillSlot.Secondary, chef.secondarySkillOverrideDef),
-                (RoR2.SkillSlot.Secondary, chef.secondaryAltSkillOverrideDef),
-                (RoR2.SkillSlot.Utility, chef.utilitySkillOverrideDef),
-                (RoR2.SkillSlot.Utility, chef.utilityAltSkillOverrideDef),
+            var boosts = new (SkillSlot slot, SkillDef skill)[] {
+                (SkillSlot.Primary, chef.primarySkillOverrideDef),
+                (SkillSlot.Secondary, chef.secondarySkillOverrideDef),
+                (SkillSlot.Secondary, chef.secondaryAltSkillOverrideDef),
+                (SkillSlot.Utility, chef.utilitySkillOverrideDef),
+                (SkillSlot.Utility, chef.utilityAltSkillOverrideDef),
             };
             foreach (var slot in body.slots) {
                 // Every variant that enters YesChef, or a state derived from it, lists every boost
@@ -257,15 +255,15 @@ namespace SubSkillsDisplay
                 return;
             }
             var corrupt = Configured<EntityStates.VoidSurvivor.CorruptMode.CorruptMode>();
-            var corruptions = new (FSkillSlot slot, RoR2.Skills.SkillDef skillDef)[] {
-                (RoR2.SkillSlot.Primary, corrupt.primaryOverrideSkillDef),
-                (RoR2.SkillSlot.Secondary, corrupt.secondaryOverrideSkillDef),
-                (RoR2.SkillSlot.Utility, corrupt.utilityOverrideSkillDef),
-                (RoR2.SkillSlot.Special, corrupt.specialOverrideSkillDef),
+            var corruptions = new (SkillSlot slot, SkillDef skillDef)[] {
+                (SkillSlot.Primary, corrupt.primaryOverrideSkillDef),
+                (SkillSlot.Secondary, corrupt.secondaryOverrideSkillDef),
+                (SkillSlot.Utility, corrupt.utilityOverrideSkillDef),
+                (SkillSlot.Special, corrupt.specialOverrideSkillDef),
             };
             // This is the first selected skill from a visible slot that is not one of the four
             // kinds. Its name becomes the source of every corruption.
-            var choice = body.slots.Where(slot => !slot.hideInCharacterSelect && body.KindOf(slot) == FSkillSlot.None)
+            var choice = body.slots.Where(slot => !slot.hideInCharacterSelect && body.KindOf(slot) == SkillSlot.None)
                 .Select(body.Selected).FirstOrDefault(skill => skill);
             foreach (var (slot, corruption) in corruptions) {
                 if (!corruption) {
@@ -312,7 +310,7 @@ namespace SubSkillsDisplay
             }
         }
 
-        private static void AddForState(SurvivorLoadout body, Type parentState, IEnumerable<(FSkillSlot slot, RoR2.Skills.SkillDef skillDef)> extras, string sourceToken, List<ExtraSkill> found) {
+        private static void AddForState(SurvivorLoadout body, Type parentState, IEnumerable<(SkillSlot slot, SkillDef skillDef)> extras, string sourceToken, List<ExtraSkill> found) {
             // Materialised once so that lazy sources, such as ScopeShots, are not enumerated again
             // for every variant. Null defs are dropped here too.
             var present = extras.Where(extra => extra.skillDef).ToArray();
@@ -321,7 +319,7 @@ namespace SubSkillsDisplay
                     foreach (var (skillSlot, skillDef) in present) {
                         // The replaced skill is recorded only when the override's slot kind
                         // matches the parent's slot kind. None never matches.
-                        found.Add(new ExtraSkill(skillDef, skillSlot, sourceToken ?? variant.skillNameToken, inLoadout, unlocked, null, null, skillSlot != FSkillSlot.None && skillSlot == body.KindOf(slot) ? variant : null));
+                        found.Add(new ExtraSkill(skillDef, skillSlot, sourceToken ?? variant.skillNameToken, inLoadout, unlocked, null, null, skillSlot != SkillSlot.None && skillSlot == body.KindOf(slot) ? variant : null));
                     }
                 }
             }
@@ -331,18 +329,18 @@ namespace SubSkillsDisplay
         /// The scope's primary shot, followed by the reload's primary when that shot
         /// queues a reload.
         /// </summary>
-        private static IEnumerable<(FSkillSlot slot, RoR2.Skills.SkillDef skillDef)> ScopeShots<TActiveScope>()
+        private static IEnumerable<(SkillSlot slot, SkillDef skillDef)> ScopeShots<TActiveScope>()
             where TActiveScope : EntityStates.Railgunner.Scope.BaseActive, new()
         {
             var shot = Configured<TActiveScope>().primaryOverride;
-            yield return (RoR2.SkillSlot.Primary, shot);
+            yield return (SkillSlot.Primary, shot);
             // A missing shot has no state to inspect, so only its own null entry is yielded, and
             // callers filter that out.
             var shotState = shot ? shot.activationState.stateType : null;
             // The reload's primary is added only when the shot's state, created through the
             // catalog, is a BaseFireSnipe that queues a reload.
             if (shotState != null && EntityStateCatalog.InstantiateState(shotState) is EntityStates.Railgunner.Weapon.BaseFireSnipe queue && queue.queueReload) {
-                yield return (RoR2.SkillSlot.Primary, Configured<EntityStates.Railgunner.Reload.Reloading>().primaryOverride);
+                yield return (SkillSlot.Primary, Configured<EntityStates.Railgunner.Reload.Reloading>().primaryOverride);
             }
         }
 
@@ -354,7 +352,7 @@ namespace SubSkillsDisplay
         /// <summary>
         /// Whether the skill's activation state is the given state or one derived from it.
         /// </summary>
-        private static bool Enters(RoR2.Skills.SkillDef skillDef, Type state) {
+        private static bool Enters(SkillDef skillDef, Type state) {
             var activation = skillDef.activationState.stateType;
             // IsSubclassOf is false for the type itself, hence the equality test. A skill with no
             // activation type never matches.

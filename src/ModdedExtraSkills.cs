@@ -20,13 +20,13 @@ namespace SubSkillsDisplay
     internal static class ModdedExtraSkills
     {
         /// <summary>Survivors that live in modded content packs, keyed by their body.</summary>
-        private static System.Collections.Generic.Dictionary<BodyIndex, ModdedSurvivor> survivors;
+        private static Dictionary<BodyIndex, ModdedSurvivor> survivors;
 
         /// <summary>Skills that already are a variant in some skill family, so they are never reported a second time.</summary>
-        private static System.Collections.Generic.HashSet<SkillDef> loadoutChoices;
+        private static HashSet<SkillDef> loadoutChoices;
 
         /// <summary>Adds to <paramref name="found"/> every skill the vanilla loadout could not find for this survivor.</summary>
-        internal static void Add(SurvivorLoadout body, System.Collections.Generic.List<ExtraSkill> found)
+        internal static void Add(SurvivorLoadout body, List<ExtraSkill> found)
         {
             // The search runs once, on the first call. Afterwards survivors is never null, even
             // when it is empty.
@@ -40,7 +40,7 @@ namespace SubSkillsDisplay
                 return;
             }
 
-            var links = new System.Collections.Generic.Dictionary<SkillDef, (SkillSlot slot, string stateToken, bool choosable, bool active)>();
+            var links = new Dictionary<SkillDef, (SkillSlot slot, string stateToken, bool choosable, bool active)>();
             foreach (var generic in body.slots)
             {
                 foreach (var (skill, choosable, active) in body.Variants(generic))
@@ -49,12 +49,12 @@ namespace SubSkillsDisplay
                         .Where(entry => IsCandidate(entry.skillDef)))
                     {
                         // The field's name decides the slot where it can; otherwise a slot recorded for the skill elsewhere does.
-                        var where = slot != (SkillSlot)(-1) ? slot : survivor.unlinked.TryGetValue(skillDef, out var recorded) ? recorded : (SkillSlot)(-1);
+                        var where = slot != SkillSlot.None ? slot : survivor.unlinked.TryGetValue(skillDef, out var recorded) ? recorded : SkillSlot.None;
                         // When a skill is reached from several variants, the first named slot is
                         // kept, the name token comes from a choosable variant where there is one,
                         // and choosable and active hold if any variant had them.
                         links[skillDef] = links.TryGetValue(skillDef, out var previous)
-                            ? (previous.slot != (SkillSlot)(-1) ? previous.slot : where,
+                            ? (previous.slot != SkillSlot.None ? previous.slot : where,
                                choosable ? skill.skillNameToken : previous.stateToken,
                                previous.choosable || choosable,
                                previous.active || active)
@@ -90,7 +90,7 @@ namespace SubSkillsDisplay
                         var sameGroup = body.KindOf(generic);
                         // The variant's own slot is used when no slot was recorded or it agrees;
                         // otherwise the recorded slot stands and no variant is attached.
-                        var placed = slot == (SkillSlot)(-1) || slot == sameGroup;
+                        var placed = slot == SkillSlot.None || slot == sameGroup;
                         return new ExtraSkill(skill, placed ? sameGroup : slot, variant.skillNameToken, choosable, unlocked, null, null, placed ? variant : null);
                     }
                 }
@@ -107,7 +107,7 @@ namespace SubSkillsDisplay
             internal void AddUnlinked(SkillDef skill, SkillSlot slot)
             {
                 // A named slot, once recorded, is kept; an unnamed one gives way to the next.
-                if (!unlinked.TryGetValue(skill, out var recorded) || recorded == (SkillSlot)(-1))
+                if (!unlinked.TryGetValue(skill, out var recorded) || recorded == SkillSlot.None)
                 {
                     unlinked[skill] = slot;
                 }
@@ -176,7 +176,7 @@ namespace SubSkillsDisplay
             foreach (var assembly in survivors.Values.SelectMany(survivor => survivor.assemblies).Distinct())
             {
                 var owners = survivors.Values.Where(survivor => survivor.assemblies.Contains(assembly)).ToList();
-                System.Collections.Generic.List<OverrideCallScanner.Found> swaps;
+                List<OverrideCallScanner.Found> swaps;
                 try
                 {
                     swaps = OverrideCallScanner.Scan(assembly, owners.Select(owner => owner.body).ToArray());
@@ -265,7 +265,7 @@ namespace SubSkillsDisplay
         }
 
         /// <summary>The survivor whose skills this def most plausibly is, when several of them came from the same plugin.</summary>
-        private static ModdedSurvivor Owner(SkillDef skill, System.Collections.Generic.List<ModdedSurvivor> candidates)
+        private static ModdedSurvivor Owner(SkillDef skill, List<ModdedSurvivor> candidates)
         {
             // The longest name stem that prefixes the skill's token wins, unless another one is just as long.
             var prefixed = candidates.Where(survivor => survivor.tokenStem != null
@@ -309,7 +309,7 @@ namespace SubSkillsDisplay
             return bodyIndex >= 3 ? token.Substring(0, bodyIndex) : null;
         }
 
-        /// <summary>The slot a field name says its skills go into, or -1 when it names none.</summary>
+        /// <summary>The slot a field name says its skills go into, or None when it names none.</summary>
         private static SkillSlot SlotFromName(string name)
         {
             for (var slot = 0; slot < slotWords.Length; slot++)
@@ -322,7 +322,7 @@ namespace SubSkillsDisplay
                 }
             }
 
-            return (SkillSlot)(-1);
+            return SkillSlot.None;
         }
 
         private static bool IsVanilla(string identifier)
@@ -449,7 +449,7 @@ namespace SubSkillsDisplay
                                 // An inner field that names no slot falls back to the outer
                                 // field's name. Elements of "specialSkills" with a field "def" map
                                 // to Special.
-                                found.AddRange(Skills(inner.GetValue(element)).Select(skill => (skill, slot == (SkillSlot)(-1) ? SlotFromName(field.Name) : slot)));
+                                found.AddRange(Skills(inner.GetValue(element)).Select(skill => (skill, slot == SkillSlot.None ? SlotFromName(field.Name) : slot)));
                             }
                         }
                     }
@@ -488,7 +488,7 @@ namespace SubSkillsDisplay
                 case SkillDef skill:
                     return [skill];
                 // A string is enumerable too, but OfType filters it down to nothing.
-                case System.Collections.IEnumerable list:
+                case IEnumerable list:
                     return list.OfType<SkillDef>();
                 default:
                     return [];

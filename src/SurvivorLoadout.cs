@@ -10,12 +10,12 @@ namespace SubSkillsDisplay
     // body prefab or from a running body.
     internal sealed class SurvivorLoadout
     {
-        internal readonly RoR2.BodyIndex bodyIndex;
+        internal readonly BodyIndex bodyIndex;
         internal readonly GameObject body;
         internal readonly SkillLocator skillLocator;
         internal readonly GenericSkill[] slots;
         // Which SkillSlot kind each slot plays, resolved against the body prefab's SkillLocator
-        // when its slots line up with these, else against this body's; (SkillSlot)(-1) when
+        // when its slots line up with these, else against this body's; SkillSlot.None when
         // neither resolves.
         private readonly SkillSlot[] kinds;
         /// <summary>
@@ -24,7 +24,7 @@ namespace SubSkillsDisplay
         private readonly Func<int, GenericSkill, SkillDef> pickedSkill;
         private readonly UserProfile profile;
 
-        private SurvivorLoadout(RoR2.BodyIndex bodyIndex, GameObject body, GenericSkill[] slots,
+        private SurvivorLoadout(BodyIndex bodyIndex, GameObject body, GenericSkill[] slots,
                                 Func<int, GenericSkill, SkillDef> pickedSkill, UserProfile profile)
         {
             this.bodyIndex = bodyIndex;
@@ -33,8 +33,8 @@ namespace SubSkillsDisplay
             this.pickedSkill = pickedSkill;
             this.profile = profile;
             skillLocator = body ? body.GetComponent<SkillLocator>() : null;
-            GenericSkill[] prefabSlots = RoR2.BodyCatalog.GetBodyPrefabSkillSlots(bodyIndex);
-            GameObject prefab = RoR2.BodyCatalog.GetBodyPrefab(bodyIndex);
+            GenericSkill[] prefabSlots = BodyCatalog.GetBodyPrefabSkillSlots(bodyIndex);
+            GameObject prefab = BodyCatalog.GetBodyPrefab(bodyIndex);
             SkillLocator prefabLocator = prefab ? prefab.GetComponent<SkillLocator>() : null;
             // The prefab's kinds are only trusted when its slot count matches these slots, so
             // indices line up one to one.
@@ -43,13 +43,13 @@ namespace SubSkillsDisplay
             for (int i = 0; i < kinds.Length; i++)
             {
                 kinds[i] = resolved ? prefabLocator.FindSkillSlot(prefabSlots[i])
-                                    : skillLocator ? skillLocator.FindSkillSlot(this.slots[i]) : (SkillSlot)(-1);
+                                    : skillLocator ? skillLocator.FindSkillSlot(this.slots[i]) : SkillSlot.None;
             }
         }
 
-        internal static SurvivorLoadout FromLoadout(RoR2.BodyIndex bodyIndex, Loadout loadout, UserProfile profile) =>
-            new SurvivorLoadout(bodyIndex, RoR2.BodyCatalog.GetBodyPrefab(bodyIndex),
-                RoR2.BodyCatalog.GetBodyPrefabSkillSlots(bodyIndex), (index, slot) =>
+        internal static SurvivorLoadout FromLoadout(BodyIndex bodyIndex, Loadout loadout, UserProfile profile) =>
+            new SurvivorLoadout(bodyIndex, BodyCatalog.GetBodyPrefab(bodyIndex),
+                BodyCatalog.GetBodyPrefabSkillSlots(bodyIndex), (index, slot) =>
                 {
                     uint variant = loadout.bodyLoadoutManager.GetSkillVariant(bodyIndex, index);
                     SkillFamily.Variant[] variants = slot.skillFamily.variants;
@@ -74,11 +74,11 @@ namespace SubSkillsDisplay
         // A component on the body.
         internal T GetComponent<T>() where T : Component => body.GetComponent<T>();
 
-        // A skill's slot kind under this loadout, (SkillSlot)(-1) when it isn't one of its slots.
+        // A skill's slot kind under this loadout, SkillSlot.None when it isn't one of its slots.
         internal SkillSlot KindOf(GenericSkill slot)
         {
             int index = Array.IndexOf(slots, slot);
-            return index < 0 ? (SkillSlot)(-1) : kinds[index];
+            return index < 0 ? SkillSlot.None : kinds[index];
         }
 
         internal GenericSkill SlotOf(SkillSlot kind)
@@ -86,7 +86,7 @@ namespace SubSkillsDisplay
             int index = Array.IndexOf(kinds, kind);
             // Only the first slot of a kind is returned when several share it; unresolved kinds
             // never match a slot.
-            return kind == (SkillSlot)(-1) || index < 0 ? null : slots[index];
+            return kind == SkillSlot.None || index < 0 ? null : slots[index];
         }
 
         // A slot's skill as the loadout selects it, null for a slot not in this loadout or

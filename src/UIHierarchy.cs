@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -23,7 +24,7 @@ namespace SubSkillsDisplay
                 return null;
             }
 
-            System.Collections.Generic.List<int> siblings = new System.Collections.Generic.List<int>();
+            List<int> siblings = new List<int>();
             // Walking up until originalRoot is reached; a null parent before then means original
             // lies outside originalRoot.
             for (Transform transform = original.transform; transform != originalRoot; transform = transform.parent)
