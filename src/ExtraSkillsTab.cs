@@ -115,7 +115,7 @@ namespace SubSkillsDisplay
                     }
                 }
 
-                if (intro) intro.SetText(Language.GetString("SUBSKILLSDISPLAY_EXTRA_INTRO"), true);
+                if (intro) intro.SetText(Language.GetString(ModTokens.ExtraIntro), true);
 
                 BuildRows();
 
@@ -168,8 +168,8 @@ namespace SubSkillsDisplay
             // The tile size is fitted to the space the panel leaves for the rows.
             float TileFor(Vector2 size)
             {
-                // Before layout the rect can be empty, and 76 is used then.
-                if (size.x <= 0 || size.y <= 0) return 76f;
+                // Before layout the rect can be empty, and the full tile is used then.
+                if (size.x <= 0 || size.y <= 0) return SkillLines.Tile;
 
                 VerticalLayoutGroup group = panel.GetComponent<VerticalLayoutGroup>();
                 float width = size.x - (group ? group.padding.horizontal : 0);
@@ -255,7 +255,7 @@ namespace SubSkillsDisplay
             button.onClick.AddListener(() => navigation.ChooseHeaderByButton(button));
 
             LanguageTextMeshController hoverText = tabButton.GetComponent<LanguageTextMeshController>();
-            if (hoverText) hoverText.token = "SUBSKILLSDISPLAY_TAB_EXTRA";
+            if (hoverText) hoverText.token = ModTokens.ExtraTab;
 
             // The copy's images and texts join the controller's color lists so they are tinted
             // like the original's.

@@ -87,7 +87,7 @@ internal static class PauseAbilitiesPanel {
 
         LanguageTextMeshController? label = copy.GetComponent<LanguageTextMeshController>();
         if (label) {
-            label.token = "SUBSKILLSDISPLAY_PAUSE_ABILITIES";
+            label.token = ModTokens.PauseAbilities;
         }
 
         // The marker lets OnEnable and AddBackButton find the copy later. A pause menu without an
@@ -187,7 +187,7 @@ internal static class PauseAbilitiesPanel {
             .Where(skill => skill)
             .Select(SkillEntry.Of));
         if (passives.Count > 0) {
-            SkillLine passiveLine = new("SUBSKILLSDISPLAY_LINE_PASSIVE");
+            SkillLine passiveLine = new(ModTokens.PassiveLine);
             passiveLine.rows.Add(passives);
             lines.Add(passiveLine);
         }
@@ -301,7 +301,7 @@ internal static class PauseAbilitiesPanel {
         HGButton? skillButton = skillStrip ? skillStrip.GetComponent<HGButton>() : null;
         TMP_Text? heading = skillStrip ? skillStrip.transform.Find("Inner/SkillDescriptionPanel/SkillDescription")?.GetComponent<TMP_Text>() : null;
         if (heading) {
-            UiHierarchy.AddText(heading, root.transform, "Intro", ColumnWidth).SetText(Language.GetString("SUBSKILLSDISPLAY_PAUSE_INTRO"), true);
+            UiHierarchy.AddText(heading, root.transform, "Intro", ColumnWidth).SetText(Language.GetString(ModTokens.PauseIntro), true);
             // The intro was added after the strips, so moving the strips last puts the intro above
             // them.
             strip.transform.SetAsLastSibling();
@@ -323,7 +323,7 @@ internal static class PauseAbilitiesPanel {
         float padding = stripLayout ? stripLayout.padding.vertical : 0f;
         LayoutElement ruler = LayoutElementOf(strip);
         ruler.minWidth = ruler.preferredWidth = ColumnWidth;
-        ruler.minHeight = ruler.preferredHeight = padding + Mathf.Max(76f, SkillLines.Height(lines, tileHeight, spacing));
+        ruler.minHeight = ruler.preferredHeight = padding + Mathf.Max(SkillLines.Tile, SkillLines.Height(lines, tileHeight, spacing));
 
         // Widens the hover box: the hover text's ancestor that sits directly in the strips.
         Transform? hover = hoverText ? hoverText.transform : null;
@@ -385,7 +385,7 @@ internal static class PauseAbilitiesPanel {
 
         LanguageTextMeshController? label = button.GetComponent<LanguageTextMeshController>();
         if (label) {
-            label.token = "SUBMENU_BACK";
+            label.token = ModTokens.Back;
         }
     }
 
