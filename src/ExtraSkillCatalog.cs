@@ -196,18 +196,14 @@ namespace SubSkillsDisplay
                 found.Add(new ExtraSkill(variant, SkillSlot.Special, human.loadoutTitleToken, inLoadout, unlocked, null, null, null));
             }
 
-            var base_ = (primary: swap.primarySkillOverride, secondary: swap.secondarySkillOverride, utility: swap.utilitySkillOverride, special: swap.specialSkillOverride);
-            var projectile = swap.reaperProjectileSkillOverrides
-                .Select(projectileOverride => (slot: body.KindOf(projectileOverride.skill), skillOverrideDef: projectileOverride.skillOverride));
-
             var extras = new List<(SkillSlot slot, SkillDef skillDef)> {
-                (SkillSlot.Primary, base_.primary),
-                (SkillSlot.Secondary, base_.secondary),
-                (SkillSlot.Utility, base_.utility),
-                (SkillSlot.Special, base_.special),
+                (SkillSlot.Primary, swap.primarySkillOverride),
+                (SkillSlot.Secondary, swap.secondarySkillOverride),
+                (SkillSlot.Utility, swap.utilitySkillOverride),
+                (SkillSlot.Special, swap.specialSkillOverride),
             };
             // Each projectile override takes the slot kind of the skill it replaces.
-            extras.AddRange(projectile.Select(extra => (extra.slot, extra.skillOverrideDef)));
+            extras.AddRange(swap.reaperProjectileSkillOverrides.Select(projectileOverride => (body.KindOf(projectileOverride.skill), projectileOverride.skillOverride)));
             // All of these extras are credited to the swap's own name token, not to the skill that
             // enters the swap.
             AddForState(body, typeof(EntityStates.Acolyte.EnterBodySwap), extras, swap.baseNameToken, found);
@@ -269,16 +265,16 @@ namespace SubSkillsDisplay
                 if (!corruption) {
                     continue;
                 }
-                var favoured = body.Selected(slot);
-                string travel = null;
-                // A travel token is taken only when the selected skill shares the corruption's
+                var selected = body.Selected(slot);
+                string corruptedDescription = null;
+                // A description token is taken only when the selected skill shares the corruption's
                 // description. It is the first keyword that does not start with "KEYWORD_",
                 // compared ordinally.
-                if (favoured && favoured.skillDescriptionToken == corruption.skillDescriptionToken && favoured.keywordTokens != null) {
-                    travel = favoured.keywordTokens.FirstOrDefault(token => !token.StartsWith("KEYWORD_", StringComparison.Ordinal));
+                if (selected && selected.skillDescriptionToken == corruption.skillDescriptionToken && selected.keywordTokens != null) {
+                    corruptedDescription = selected.keywordTokens.FirstOrDefault(token => !token.StartsWith("KEYWORD_", StringComparison.Ordinal));
                 }
                 // Corruptions are always counted as in the loadout and unlocked.
-                found.Add(new ExtraSkill(corruption, slot, choice ? choice.skillNameToken : null, true, true, travel, null, null));
+                found.Add(new ExtraSkill(corruption, slot, choice ? choice.skillNameToken : null, true, true, corruptedDescription, null, null));
             }
         }
 

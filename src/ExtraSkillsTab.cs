@@ -101,17 +101,17 @@ namespace SubSkillsDisplay
 
                     // The pooled loadout goes back in the finally block even if reading the
                     // profile throws.
-                    Loadout unloggedLoadout = Loadout.RequestInstance();
+                    Loadout profileLoadout = Loadout.RequestInstance();
                     try
                     {
-                        localUser.userProfile.CopyLoadout(unloggedLoadout);
+                        localUser.userProfile.CopyLoadout(profileLoadout);
 
-                        SurvivorLoadout loadout = SurvivorLoadout.FromLoadout(bodyIndex, unloggedLoadout, localUser.userProfile);
+                        SurvivorLoadout loadout = SurvivorLoadout.FromLoadout(bodyIndex, profileLoadout, localUser.userProfile);
                         lines = SkillLine.FromExtras(loadout, ExtraSkillCatalog.For(loadout, includeOtherLoadouts: true));
                     }
                     finally
                     {
-                        Loadout.ReturnInstance(unloggedLoadout);
+                        Loadout.ReturnInstance(profileLoadout);
                     }
                 }
 
@@ -297,8 +297,8 @@ namespace SubSkillsDisplay
             foreach (T element in painted)
             {
                 // Null entries are skipped.
-                T image = element is Component ? element.transform.IsChildOf(original) ? UiHierarchy.Counterpart(original, copy, element) : null : null;
-                if (image) colored.Add(image);
+                T counterpart = element is Component ? element.transform.IsChildOf(original) ? UiHierarchy.Counterpart(original, copy, element) : null : null;
+                if (counterpart) colored.Add(counterpart);
             }
             return colored.ToArray();
         }

@@ -98,11 +98,11 @@ namespace SubSkillsDisplay
                 else if (taken != null && taken != token)
                 {
                     // A KEYWORD_ token wins over another token of the same name; any other clash matches nothing.
-                    bool takenIsBespoke = taken.StartsWith("KEYWORD_", StringComparison.Ordinal);
-                    bool tokenIsBespoke = token.StartsWith("KEYWORD_", StringComparison.Ordinal);
+                    bool takenIsKeyword = taken.StartsWith("KEYWORD_", StringComparison.Ordinal);
+                    bool tokenIsKeyword = token.StartsWith("KEYWORD_", StringComparison.Ordinal);
                     // A null entry stays null, and later tokens of that name, KEYWORD_ ones
                     // included, don't replace it.
-                    tokenByName[name] = takenIsBespoke == tokenIsBespoke ? null : takenIsBespoke ? taken : token;
+                    tokenByName[name] = takenIsKeyword == tokenIsKeyword ? null : takenIsKeyword ? taken : token;
                 }
             }
         }

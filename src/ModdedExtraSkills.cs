@@ -87,11 +87,11 @@ namespace SubSkillsDisplay
                     // treated as a copy of that variant and takes its slot and state.
                     if (variant.skillNameToken == skill.skillNameToken && variant.skillDescriptionToken == skill.skillDescriptionToken)
                     {
-                        var sameGroup = body.KindOf(generic);
+                        var variantSlot = body.KindOf(generic);
                         // The variant's own slot is used when no slot was recorded or it agrees;
                         // otherwise the recorded slot stands and no variant is attached.
-                        var placed = slot == SkillSlot.None || slot == sameGroup;
-                        return new ExtraSkill(skill, placed ? sameGroup : slot, variant.skillNameToken, choosable, unlocked, null, null, placed ? variant : null);
+                        var placed = slot == SkillSlot.None || slot == variantSlot;
+                        return new ExtraSkill(skill, placed ? variantSlot : slot, variant.skillNameToken, choosable, unlocked, null, null, placed ? variant : null);
                     }
                 }
             }
@@ -298,15 +298,15 @@ namespace SubSkillsDisplay
 
             // Example: "FOO_BODY_NAME" finds BODY at index 4 and gives "FOO_". "MYSURV_NAME" has
             // no BODY, so NAME at index 7 gives "MYSURV_". The match ignores case.
-            var bodyIndex = token.LastIndexOf("BODY", StringComparison.OrdinalIgnoreCase);
-            if (bodyIndex < 0)
+            var stemEnd = token.LastIndexOf("BODY", StringComparison.OrdinalIgnoreCase);
+            if (stemEnd < 0)
             {
-                bodyIndex = token.LastIndexOf("NAME", StringComparison.OrdinalIgnoreCase);
+                stemEnd = token.LastIndexOf("NAME", StringComparison.OrdinalIgnoreCase);
             }
 
             // A stem under 3 characters, such as the "X_" from "X_NAME", gives null, so that
             // survivor never wins on its token.
-            return bodyIndex >= 3 ? token.Substring(0, bodyIndex) : null;
+            return stemEnd >= 3 ? token.Substring(0, stemEnd) : null;
         }
 
         /// <summary>The slot a field name says its skills go into, or None when it names none.</summary>

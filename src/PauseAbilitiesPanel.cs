@@ -270,13 +270,13 @@ internal static class PauseAbilitiesPanel {
         key.onEndRepresentTopLayer = new UnityEvent();
 
         // Cancel (ESC, or B on a gamepad) takes the panel off the screen; the button under it does too.
-        HGGamepadInputEvent keyboard = root.AddComponent<HGGamepadInputEvent>();
-        keyboard.actionName = "UICancel";
-        keyboard.requiredTopLayer = key;
+        HGGamepadInputEvent cancel = root.AddComponent<HGGamepadInputEvent>();
+        cancel.actionName = "UICancel";
+        cancel.requiredTopLayer = key;
         // An empty array, so nothing is toggled with the panel.
-        keyboard.enabledObjectsIfActive = Array.Empty<GameObject>();
-        keyboard.actionEvent = new UnityEvent();
-        keyboard.actionEvent.AddListener(() => UnityEngine.Object.Destroy(root));
+        cancel.enabledObjectsIfActive = Array.Empty<GameObject>();
+        cancel.actionEvent = new UnityEvent();
+        cancel.actionEvent.AddListener(() => UnityEngine.Object.Destroy(root));
 
         if (anchor) {
             Transform header = UnityEngine.Object.Instantiate(anchor.gameObject, root.transform, false).transform;
@@ -299,9 +299,9 @@ internal static class PauseAbilitiesPanel {
         // An intro text styled like a skill strip's description, above the strips.
         GameObject? skillStrip = UiHierarchy.Counterpart(strips, strip.transform, prefabController.skillStripPrefab);
         HGButton? skillButton = skillStrip ? skillStrip.GetComponent<HGButton>() : null;
-        TMP_Text? heading = skillStrip ? skillStrip.transform.Find("Inner/SkillDescriptionPanel/SkillDescription")?.GetComponent<TMP_Text>() : null;
-        if (heading) {
-            UiHierarchy.AddText(heading, root.transform, "Intro", ColumnWidth).SetText(Language.GetString(ModTokens.PauseIntro), true);
+        TMP_Text? description = skillStrip ? skillStrip.transform.Find("Inner/SkillDescriptionPanel/SkillDescription")?.GetComponent<TMP_Text>() : null;
+        if (description) {
+            UiHierarchy.AddText(description, root.transform, "Intro", ColumnWidth).SetText(Language.GetString(ModTokens.PauseIntro), true);
             // The intro was added after the strips, so moving the strips last puts the intro above
             // them.
             strip.transform.SetAsLastSibling();

@@ -295,7 +295,7 @@ internal static class SkillOverrideSites
 
             // the instructions that can run just before this one: the previous one unless it never falls
             // through, and every branch into this one
-            var predecessors1 = new List<Instruction>();
+            var priors = new List<Instruction>();
             var fallsThroughInto = at.Previous;
 
             // Unconditional branches, returns and throws never fall through, so the instruction
@@ -304,15 +304,15 @@ internal static class SkillOverrideSites
                 && fallsThroughInto.OpCode.FlowControl is not (FlowControl.Branch or FlowControl.Return
                     or FlowControl.Throw))
             {
-                predecessors1.Add(fallsThroughInto);
+                priors.Add(fallsThroughInto);
             }
 
             if (predecessors.TryGetValue(at, out var jumps))
             {
-                predecessors1.AddRange(jumps);
+                priors.AddRange(jumps);
             }
 
-            foreach (var prior in predecessors1)
+            foreach (var prior in priors)
             {
                 int pushed = Pushes(prior), popped = Pops(prior);
 
