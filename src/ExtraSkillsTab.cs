@@ -254,8 +254,8 @@ namespace SubSkillsDisplay
             button.onClick = new Button.ButtonClickedEvent();
             button.onClick.AddListener(() => navigation.ChooseHeaderByButton(button));
 
-            LanguageTextMeshController hoverText = tabButton.GetComponent<LanguageTextMeshController>();
-            if (hoverText) hoverText.token = ModTokens.ExtraTab;
+            LanguageTextMeshController label = tabButton.GetComponent<LanguageTextMeshController>();
+            if (label) label.token = ModTokens.ExtraTab;
 
             // The copy's images and texts join the controller's color lists so they are tinted
             // like the original's.
