@@ -476,7 +476,7 @@ namespace SubSkillsDisplay
             // Primitives, enums, strings, Unity objects, delegates and System or UnityEngine types
             // are not treated as data objects.
             return element != null && !element.IsPrimitive && !element.IsEnum && element != typeof(string)
-                && !typeof(UnityEngine.Object).IsAssignableFrom(element) && !typeof(System.Delegate).IsAssignableFrom(element)
+                && !typeof(UnityEngine.Object).IsAssignableFrom(element) && !typeof(Delegate).IsAssignableFrom(element)
                 && (element.IsValueType || element.IsClass) && element.Namespace?.StartsWith("System", StringComparison.Ordinal) != true
                 && element.Namespace?.StartsWith("UnityEngine", StringComparison.Ordinal) != true ? element : null;
         }
